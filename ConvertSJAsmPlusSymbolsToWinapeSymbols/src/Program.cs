@@ -54,11 +54,10 @@ namespace ConvertSJAsmPlusSymbolsToWinapeSymbols
                     // before the first colon become entries; all others are skipped silently.
                     if (indexOfColon > 0)     // Nonzero index
                     {
-                        int lineLength = line.Length;
                         string symbolName = line.Substring(0, indexOfColon);
                         // Takes the last four characters as the hex address; a line shorter than
                         // four characters makes Substring throw and aborts the whole run.
-                        string address = line.Substring(lineLength - 4, 4);
+                        string address = line.Substring(line.Length - 4, 4);
                         // Resetting the length reuses one buffer for every line instead of
                         // allocating a new one.
                         sb.Length = 0;
