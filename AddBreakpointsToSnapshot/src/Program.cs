@@ -65,7 +65,6 @@ namespace AddBreakpointsToSnapshot
                 // Adding a dummy breakpoint that should never appear on the area and therefore never triggered.
                 Breakpoint breakpoint = new Breakpoint(DUMMY_BREAKPOINT_ADDRESS, true);
                 breakpoints.AddLast(breakpoint);
-                isEmpty = true;
             }
             int breakpointNb = breakpoints.Count;
 
